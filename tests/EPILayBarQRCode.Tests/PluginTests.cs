@@ -51,11 +51,11 @@ namespace EPILayBarQRCode.Tests
         }
 
         [Theory]
-        [InlineData("FR", null, "fr")]
-        [InlineData("esn", "FR", "es")]
-        [InlineData("", "FR", "fr")]
-        [InlineData(null, null, "en-US")]
-        public void LanguageComesFromUserSettingThenMachineSetting(string user, string machine, string culture)
+        [InlineData("FR", null, "fr", "Faible|Moyen|Quartile|Élevé;Correction d'erreur :;Marge :;OK;Annuler;Propriétés du code QR")]
+        [InlineData("esn", "FR", "es", "Bajo|Medio|Cuartil|Alto;Corrección de errores:;Margen:;Aceptar;Cancelar;Propiedades del código QR")]
+        [InlineData("", "FR", "fr", "Faible|Moyen|Quartile|Élevé;Correction d'erreur :;Marge :;OK;Annuler;Propriétés du code QR")]
+        [InlineData(null, null, "en-US", "Low|Medium|Quartile|High;Error correction:;Margin:;OK;Cancel;QR Code Properties")]
+        public void LanguageComesFromUserSettingThenMachineSetting(string user, string machine, string culture, string dialogTexts)
         {
             RegistryKey[] hives = { Registry.CurrentUser, Registry.LocalMachine };
             object[] saved = hives.Select(hive => Registry.GetValue(hive.Name + @"\" + LanguageKey, "Language", null)).ToArray();
@@ -64,8 +64,9 @@ namespace EPILayBarQRCode.Tests
             {
                 PutLanguage(hives[0], user);
                 PutLanguage(hives[1], machine);
-                new Plugin();
+                Plugin plugin = new Plugin();
                 Assert.Equal(culture, Thread.CurrentThread.CurrentUICulture.Name);
+                Assert.Equal(dialogTexts, string.Join(";", ShowProperties(plugin, new GAFieldSet(), 1, 1, "btnCancel").Skip(2)));
             }
             finally
             {
