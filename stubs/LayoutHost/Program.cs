@@ -52,12 +52,20 @@ namespace LayoutHost
                     method.Invoke(null, new object[] { type });
                 }
             }
+            foreach (string guid in RegisteredPlugins())
+            {
+                Console.WriteLine("{0} {1}", guid, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + PLUGINSKEY + @"\" + guid, "Name", null));
+            }
+        }
+
+        /// <summary>
+        /// The GUIDs that name the registered barcode plug-ins.
+        /// </summary>
+        static string[] RegisteredPlugins()
+        {
             using (RegistryKey plugins = Registry.LocalMachine.OpenSubKey(PLUGINSKEY))
             {
-                foreach (string guid in plugins == null ? new string[0] : plugins.GetSubKeyNames())
-                {
-                    Console.WriteLine("{0} {1}", guid, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + PLUGINSKEY + @"\" + guid, "Name", null));
-                }
+                return plugins == null ? new string[0] : plugins.GetSubKeyNames();
             }
         }
 
@@ -66,13 +74,10 @@ namespace LayoutHost
         /// </summary>
         static IEPILayoutBarcodePI FindPlugin()
         {
-            using (RegistryKey plugins = Registry.LocalMachine.OpenSubKey(PLUGINSKEY))
-            {
-                Type type = (plugins == null ? new string[0] : plugins.GetSubKeyNames())
-                    .SelectMany(guid => PluginAssembly.GetTypes().Where(t => "{" + t.GUID.ToString().ToUpper() + "}" == guid.ToUpper()))
-                    .FirstOrDefault(t => typeof(IEPILayoutBarcodePI).IsAssignableFrom(t));
-                return type == null ? null : (IEPILayoutBarcodePI)Activator.CreateInstance(type);
-            }
+            Type type = RegisteredPlugins()
+                .SelectMany(guid => PluginAssembly.GetTypes().Where(t => "{" + t.GUID.ToString().ToUpper() + "}" == guid.ToUpper()))
+                .FirstOrDefault(t => typeof(IEPILayoutBarcodePI).IsAssignableFrom(t));
+            return type == null ? null : (IEPILayoutBarcodePI)Activator.CreateInstance(type);
         }
 
         static int Draw(string outFile, string text, string[] options)
