@@ -21,8 +21,6 @@ namespace EPIBUILDER
         readonly IntPtr hdc;
         readonly IntPtr page;
 
-        public readonly Bitmap Bitmap;
-
         /// <summary>
         /// The handle for the plug-in's Draw.
         /// </summary>
@@ -30,7 +28,6 @@ namespace EPIBUILDER
 
         public DeviceContext(Bitmap bitmap)
         {
-            Bitmap = bitmap;
             graphics = Graphics.FromImage(bitmap);
             hdc = graphics.GetHdc();
             page = mmap(new IntPtr(0x10000000), new UIntPtr(PAGE), PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, IntPtr.Zero);
