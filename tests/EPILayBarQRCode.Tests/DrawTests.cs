@@ -84,7 +84,7 @@ namespace EPILayBarQRCode.Tests
         {
             Assert.Equal("field value", Decode(Draw(new Plugin(), "sample", fieldName: "NAME", textData: FieldSet("NAME", "field value"))).Text);
 
-            foreach (Bitmap card in new[] { Draw(new Plugin(), "sample", fieldName: "NAME", textData: FieldSet("NAME", 42)), Draw(new Plugin(), "") })
+            foreach (Bitmap card in new[] { Draw(new Plugin(), "sample", fieldName: "NAME", textData: FieldSet("NAME", 42)), Draw(new Plugin(), ""), Draw(new Plugin(), null) })
             {
                 Assert.Null(Decode(card));
                 Assert.True(IsDark(card, Left + 150, Top) && IsDark(card, Left + 150, Top + 150) && IsDark(card, Left + 100, Top + 200));

@@ -414,7 +414,7 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                 }
             }
             // Draw a big X if there's no text getting passed in
-            if (text == "")
+            if (String.IsNullOrEmpty(text))
             {
                 DrawBigX(hDC, objectRectangle, fFill, fillColor);
             }
@@ -478,7 +478,14 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                         PureBarcode = false,
                         ErrorCorrection = ZXingECFromEC(ecLevel)
                     };
-                    CachedBitmap = new Bitmap(BarcodeWriter.Write(text));
+                    if (CachedBitmap != null)
+                    {
+                        CachedBitmap.Dispose();
+                    }
+                    using (Bitmap writtenBitmap = BarcodeWriter.Write(text))
+                    {
+                        CachedBitmap = new Bitmap(writtenBitmap);
+                    }
                     // Rotation happens once on the cached bitmap, which is why rotation is part of
                     // the cache key.
                     RotateImageIfNeeded(CachedBitmap, lRotation);
