@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 
-using BarcodeProps = CalveRio.EPIBuilder.EPILayBarQRCode.BarcodeCacheProps;
 using EPIBUILDER;
 using Microsoft.Win32;
 using ZXing;
@@ -37,7 +36,7 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
         /// <summary>
         /// Last barcode used to render a preview. Used to determine whether we can reuse the cached image, or we need to draw a new one.
         /// </summary>
-        BarcodeProps lastBarcodeCacheProps;
+        BarcodeCacheProps lastBarcodeCacheProps;
 
         /// <summary>
         /// Cached preview/sample barcode image.
@@ -452,7 +451,7 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                 int qrCodeSize = Math.Min(width, height);
                 int qrCodeSize2 = Math.Min(width2, height2);
 
-                BarcodeProps barcodeCacheProps = new BarcodeProps
+                BarcodeCacheProps barcodeCacheProps = new BarcodeCacheProps
                 {
                     Width = width,
                     Height = height,
