@@ -421,7 +421,7 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
             {
                 // Draw the barcode
                 // Large areas are rendered with their shorter side at 1200px, then scaled by .Net when drawing.
-                int width2, height2;
+                int renderWidth, renderHeight;
                 // Example: a 2400 by 3000 box gives a ratio of 2, so the render size is 1200 by
                 // 1500 and the code is 1200 pixels square.
                 if (width > 1200 || height > 1200)
@@ -430,26 +430,26 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                     if (width <= height)
                     {
                         double ratio = (double)width / 1200.0;
-                        width2 = 1200;
-                        height2 = (int)((height / ratio) + 0.5);
+                        renderWidth = 1200;
+                        renderHeight = (int)((height / ratio) + 0.5);
                     }
                     else
                     {
                         double ratio = (double)height / 1200.0;
-                        height2 = 1200;
-                        width2 = (int)((width / ratio) + 0.5);
+                        renderHeight = 1200;
+                        renderWidth = (int)((width / ratio) + 0.5);
                     }
                 }
                 else
                 {
-                    width2 = width;
-                    height2 = height;
+                    renderWidth = width;
+                    renderHeight = height;
                 }
 
                 // QR Codes must be square, so use the smaller of width/height
                 // Calculate size to use when rendering. Choose the smaller dimensions to get a square barcode
                 int qrCodeSize = Math.Min(width, height);
-                int qrCodeSize2 = Math.Min(width2, height2);
+                int renderQRCodeSize = Math.Min(renderWidth, renderHeight);
 
                 BarcodeCacheProps barcodeCacheProps = new BarcodeCacheProps
                 {
@@ -471,8 +471,8 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                     BarcodeWriter.Renderer = BitmapRenderer;
                     BarcodeWriter.Options = new ZXing.QrCode.QrCodeEncodingOptions
                     {
-                        Width = qrCodeSize2,
-                        Height = qrCodeSize2,
+                        Width = renderQRCodeSize,
+                        Height = renderQRCodeSize,
                         Margin = margin,
                         PureBarcode = false,
                         ErrorCorrection = ZXingECFromEC(ecLevel)
