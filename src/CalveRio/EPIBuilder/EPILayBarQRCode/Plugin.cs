@@ -386,9 +386,7 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
         {
             String text = "";
 
-            // The fallback passed here is DEFAULTMARGIN (1), which as an ErrorCorrection value is
-            // M, the same level as DEFAULTERRORCORRECTION.
-            ErrorCorrection ecLevel = (ErrorCorrection)GetIntProperty(ppfsProperties, ERRORCORRECTION, DEFAULTMARGIN);
+            ErrorCorrection ecLevel = (ErrorCorrection)GetIntProperty(ppfsProperties, ERRORCORRECTION, (int)DEFAULTERRORCORRECTION);
             int margin = GetIntProperty(ppfsProperties, MARGIN, DEFAULTMARGIN);
 
             Color fillColor = ColorTranslator.FromWin32(lFillColor);
