@@ -118,10 +118,9 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
         private static byte[] GetGAImageAsByteArray(GAImage gaImage)
         {
             int hData = 0, cbData = 0, type = 0;
-            ((IGAImage)gaImage).GetImageData(ref hData, ref cbData, ref type, 0);
-            IntPtr intPtrHData = new IntPtr(hData);
+            gaImage.GetImageData(ref hData, ref cbData, ref type, 0);
 
-            return ByteArrayFromGlobalMemory(intPtrHData, cbData);
+            return ByteArrayFromGlobalMemory(new IntPtr(hData), cbData);
         }
         /// <summary>
         /// Rotation codes are quarter turns: 1 is 90, 2 is 180, and any other nonzero value is
@@ -427,13 +426,13 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                     // Preserve aspect ratio when rendering.
                     if (width <= height)
                     {
-                        double ratio = (double)width / 1200.0;
+                        double ratio = width / 1200.0;
                         renderWidth = 1200;
                         renderHeight = (int)((height / ratio) + 0.5);
                     }
                     else
                     {
-                        double ratio = (double)height / 1200.0;
+                        double ratio = height / 1200.0;
                         renderHeight = 1200;
                         renderWidth = (int)((width / ratio) + 0.5);
                     }
