@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using ZXing;
@@ -21,36 +20,34 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
         /// </summary>
         public unsafe override Bitmap Render(BitMatrix matrix, BarcodeFormat format, string content, EncodingOptions options)
         {
-            Stopwatch d = new Stopwatch();
-            d.Start();
             int width = matrix.Width;
             int height = matrix.Height;
 
             // Use 32 bpp Argb for now
             Bitmap result = new Bitmap(width, height, PixelFormat.Format32bppArgb);
             BitmapData data = result.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, result.PixelFormat);
-            int lineWidth = data.Stride;
-            byte* ptrRow = (byte*)data.Scan0.ToPointer();
+            int stride = data.Stride;
+            byte* pixels = (byte*)data.Scan0.ToPointer();
             for (int r = 0; r < height; r++)
             {
                 for (int c = 0; c < width; c++)
                 {
                     // Each pixel is 4 bytes and rows are Stride bytes apart, which can be more
                     // than width times 4.
-                    int ptrWithOffset = c * 4 + r * lineWidth;
+                    int pixelOffset = c * 4 + r * stride;
                     // Dark modules keep zero colour bytes and full alpha, which is opaque black.
                     if (matrix[c, r])
                     {
                         // black ink, full alpha
-                        ptrRow[ptrWithOffset + 3] = 255;
+                        pixels[pixelOffset + 3] = 255;
                     }
                     else if(Fill)
                     {
                         // fill color, full alpha
-                        ptrRow[ptrWithOffset] = FillColor.B;
-                        ptrRow[ptrWithOffset + 1] = FillColor.G;
-                        ptrRow[ptrWithOffset + 2] = FillColor.R;
-                        ptrRow[ptrWithOffset + 3] = 255;
+                        pixels[pixelOffset] = FillColor.B;
+                        pixels[pixelOffset + 1] = FillColor.G;
+                        pixels[pixelOffset + 2] = FillColor.R;
+                        pixels[pixelOffset + 3] = 255;
                     }
                     else
                     {
@@ -60,8 +57,6 @@ namespace CalveRio.EPIBuilder.EPILayBarQRCode
                 }
             }
             result.UnlockBits(data);
-
-            d.Stop();
             return result;
         }
     }
